@@ -112,7 +112,7 @@ internal class AdminWindow : Form {
         " -o ConnectTimeout=15 -o ExitOnForwardFailure=yes -o ServerAliveInterval=30 -o ServerAliveCountMax=3" +
         " -o UserKnownHostsFile=" + Program.Quote(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "known_hosts")) +
         " -L 127.0.0.1:" + port + ":127.0.0.1:18080" +
-        " ops-tunnel@203.0.113.10";
+        " " + (Environment.GetEnvironmentVariable("OPS_TUNNEL_SERVER") ?? "ops-tunnel@203.0.113.10");
       tunnel = new Process();
       tunnel.StartInfo = new ProcessStartInfo(Program.Ssh("ssh"), args) {
         UseShellExecute = false, CreateNoWindow = true,
