@@ -17,7 +17,11 @@ public class AdminWindowTests {
   const string Vps = "/tmp/ops-vps";
   static BlockingCollection<Action> work = new BlockingCollection<Action>();
   static AdminWindowTests() {
-    Thread ui = new Thread(() => { foreach (Action a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+    Environment.SetEnvironmentVariable("OPS_TUNNEL_SERVER", "ssh://" + Environment.UserName + "@127.0.0.1:2222");
+    Thread ui = new Thread(() => {
+      SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+      foreach (Action a in work.GetConsumingEnumerable()) a();
+    }) { IsBackground = true };
     ui.SetApartmentState(ApartmentState.STA); ui.Start();
   }
   AdminWindow w;
@@ -40,9 +44,7 @@ public class AdminWindowTests {
     work.Add(() => {
       AdminWindowTests t = new AdminWindowTests();
       try {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "opsadmin-test-" + Guid.NewGuid().ToString("N")));
-        Environment.SetEnvironmentVariable("OPS_TUNNEL_SERVER", "ssh://" + Environment.UserName + "@127.0.0.1:2222");
         File.Copy(Path.Combine(Vps, "known_hosts"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "known_hosts"), true);
         if (authorised) File.AppendAllText(Path.Combine(Vps, "authorized_keys"), Program.PrepareKey() + "\n");
         t.w = new AdminWindow(); t.w.Show();
