@@ -133,7 +133,7 @@ internal class AdminWindow : Form {
         // tunnel.
         try {
           string body = await Task.Run(() => {
-            HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(origin + "/api/health");
+            WebRequest wr = WebRequest.Create(origin + "/api/health");
             wr.Proxy = null; wr.Timeout = 1000;
             using (WebResponse resp = wr.GetResponse())
             using (StreamReader sr = new StreamReader(resp.GetResponseStream())) {
