@@ -18,6 +18,7 @@ public class AdminWindowTests {
   static BlockingCollection<Action> work = new BlockingCollection<Action>();
   static AdminWindowTests() {
     Environment.SetEnvironmentVariable("OPS_TUNNEL_SERVER", "ssh://" + Environment.UserName + "@127.0.0.1:2222");
+    File.Copy(Path.Combine(Vps, "known_hosts"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "known_hosts"), true);
     Thread ui = new Thread(() => {
       SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
       foreach (Action a in work.GetConsumingEnumerable()) a();
@@ -45,7 +46,6 @@ public class AdminWindowTests {
       AdminWindowTests t = new AdminWindowTests();
       try {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "opsadmin-test-" + Guid.NewGuid().ToString("N")));
-        File.Copy(Path.Combine(Vps, "known_hosts"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "known_hosts"), true);
         if (authorised) File.AppendAllText(Path.Combine(Vps, "authorized_keys"), Program.PrepareKey() + "\n");
         t.w = new AdminWindow(); t.w.Show();
         test(t);
